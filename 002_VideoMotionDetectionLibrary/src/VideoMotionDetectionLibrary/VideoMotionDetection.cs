@@ -125,6 +125,8 @@ namespace VideoMotionDetectionLibrary
 						path.CloseFigure();
 					}
 					Graphics graphics = Graphics.FromImage(bitmap);
+					// the clip starts as the bitmap, not infinite, which libgdiplus cannot combine with a path
+					graphics.SetClip(new Rectangle(0, 0, bitmap.Width, bitmap.Height));
 					graphics.SetClip(path, System.Drawing.Drawing2D.CombineMode.Xor);
 					graphics.FillRectangle(new SolidBrush(Color.Black), 0, 0, bitmap.Width, bitmap.Height);
 				}
@@ -161,6 +163,8 @@ namespace VideoMotionDetectionLibrary
 						path.CloseFigure();
 					}
 					Graphics graphics = Graphics.FromImage(bitmap);
+					// the clip starts as the bitmap, not infinite, which libgdiplus cannot combine with a path
+					graphics.SetClip(new Rectangle(0, 0, bitmap.Width, bitmap.Height));
 					graphics.SetClip(path, System.Drawing.Drawing2D.CombineMode.Xor);
 					graphics.FillRectangle(new SolidBrush(Color.Black), 0, 0, width, height);
 				}
@@ -319,6 +323,7 @@ namespace VideoMotionDetectionLibrary
 				int width = differenceFrame.GetLength(0);
 				int height = differenceFrame.GetLength(1);
 				GroupID[,] groupIDMatrix = new GroupID[width, height];
+				System.Collections.Generic.List<GroupID> groupIDs = new System.Collections.Generic.List<GroupID>();
 				int i, j;
 				//Set the separate GroupID for each point
 				for (j = 0; j < height; j++)
@@ -361,6 +366,7 @@ namespace VideoMotionDetectionLibrary
 							if(isSeparate == true)
 							{
 								groupIDMatrix[i, j].GroupIDNumber = numberOfGroups;
+								groupIDs.Add(groupIDMatrix[i, j]);
 								numberOfGroups ++;
 							}
 							else
@@ -394,9 +400,17 @@ namespace VideoMotionDetectionLibrary
 								{
 									for (int ii = previousGroupIDMatrixIndexI; (((jj < j) && (ii <= nextGroupIDMatrixIndexI)) || ((jj == j) && (ii < i))); ii++)
 									{
-										if(groupIDMatrix[ii, jj] != null)
+										//A joined group takes the number along with every group that already carries its number
+										if(groupIDMatrix[ii, jj] != null && groupIDMatrix[ii, jj].GroupIDNumber != previousGroupIDNumber)
 										{
-											groupIDMatrix[ii, jj].GroupIDNumber = previousGroupIDNumber;
+											int joinedGroupIDNumber = groupIDMatrix[ii, jj].GroupIDNumber;
+											foreach (GroupID groupID in groupIDs)
+											{
+												if (groupID.GroupIDNumber == joinedGroupIDNumber)
+												{
+													groupID.GroupIDNumber = previousGroupIDNumber;
+												}
+											}
 										}
 									}
 								}
