@@ -30,10 +30,11 @@ namespace Tests
 			return Frame(Color.White, blocks);
 		}
 
-		int MovingObjects(params Rectangle[] blocks)
+		// The moving objects between a black frame and this one.
+		int MovingObjects(Bitmap frame)
 		{
 			detection.InsertNewFrame(Frame());
-			detection.InsertNewFrame(Frame(blocks));
+			detection.InsertNewFrame(frame);
 			return detection.Motion.Count;
 		}
 
@@ -69,11 +70,11 @@ namespace Tests
 		{
 			// 6 x 4 blocks 3 pixels apart
 			Rectangle left = new Rectangle(1, 1, 6, 4), right = new Rectangle(9, 1, 6, 4);
-			Assert.Equal(2, MovingObjects(left, right));
+			Assert.Equal(2, MovingObjects(Frame(left, right)));
 			detection.MinimalDistanceBetweenTwoObjects = 2;
-			Assert.Equal(2, MovingObjects(left, right));
+			Assert.Equal(2, MovingObjects(Frame(left, right)));
 			detection.MinimalDistanceBetweenTwoObjects = 3;
-			Assert.Equal(1, MovingObjects(left, right));
+			Assert.Equal(1, MovingObjects(Frame(left, right)));
 
 			// a stroke that joins two groups only after one of them has joined a third is one object
 			detection.MinimalDistanceBetweenTwoObjects = 1;
@@ -81,9 +82,7 @@ namespace Tests
 			Bitmap frame = Frame(new Rectangle(0, 0, 1, 7), new Rectangle(4, 0, 2, 1), new Rectangle(7, 0, 2, 1));
 			foreach (Point point in new Point[] { new Point(6, 1), new Point(5, 2), new Point(4, 3), new Point(3, 4), new Point(2, 5), new Point(1, 6) })
 				frame.SetPixel(point.X, point.Y, Color.White);
-			detection.InsertNewFrame(Frame());
-			detection.InsertNewFrame(frame);
-			Assert.Equal(1, detection.Motion.Count);
+			Assert.Equal(1, MovingObjects(frame));
 			Assert.Equal(17, detection.Motion.GetMovingObject(0).Count);
 		}
 
@@ -91,26 +90,20 @@ namespace Tests
 		public void AnObjectNeedsMoreThanTheMinimalAmountOfPoints()
 		{
 			Rectangle twentyPoints = new Rectangle(1, 1, 5, 4);
-			Assert.Equal(0, MovingObjects(twentyPoints));
+			Assert.Equal(0, MovingObjects(Frame(twentyPoints)));
 			detection.MinimalAmountOfPointsToBeConsideredAsObject = 19;
-			Assert.Equal(1, MovingObjects(twentyPoints));
+			Assert.Equal(1, MovingObjects(Frame(twentyPoints)));
 		}
 
 		[Fact]
 		public void APixelChangesWhenAnyChannelDiffersByMoreThanTheTolerance()
 		{
 			Rectangle block = new Rectangle(1, 1, 6, 6);
-			detection.InsertNewFrame(Frame());
-			detection.InsertNewFrame(Frame(Color.FromArgb(0, 0, 20), block));
-			Assert.Equal(0, detection.Motion.Count);
-			detection.InsertNewFrame(Frame());
-			detection.InsertNewFrame(Frame(Color.FromArgb(0, 0, 21), block));
-			Assert.Equal(1, detection.Motion.Count);
+			Assert.Equal(0, MovingObjects(Frame(Color.FromArgb(0, 0, 20), block)));
+			Assert.Equal(1, MovingObjects(Frame(Color.FromArgb(0, 0, 21), block)));
 
 			detection.Tolerance = 21;
-			detection.InsertNewFrame(Frame());
-			detection.InsertNewFrame(Frame(Color.FromArgb(21, 0, 0), block));
-			Assert.Equal(0, detection.Motion.Count);
+			Assert.Equal(0, MovingObjects(Frame(Color.FromArgb(21, 0, 0), block)));
 		}
 
 		[Fact]
@@ -131,7 +124,7 @@ namespace Tests
 		{
 			Rectangle inside = new Rectangle(1, 1, 6, 6), outside = new Rectangle(12, 1, 6, 6);
 			detection.Polygons = new Point[][] { new Point[] { new Point(0, 0), new Point(10, 0), new Point(10, 12), new Point(0, 12) } };
-			Assert.Equal(1, MovingObjects(inside, outside));
+			Assert.Equal(1, MovingObjects(Frame(inside, outside)));
 			Assert.Equal(new Rectangle(1, 1, 5, 5), detection.Motion.GetMovingObject(0).ObjectIncludingRectangle);
 			AssertPixels(Frame(inside), detection.GetCurrentFrameBitmap());
 
