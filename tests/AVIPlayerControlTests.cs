@@ -178,13 +178,20 @@ namespace Tests
 		[Fact]
 		public void MovingTheTrackBarPausesAndHandsOutThatFrame()
 		{
+			TrackBar positionTrackBar = (TrackBar)Find("positionTrackBar");
+			Action scroll = () => typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(positionTrackBar, new object[] { EventArgs.Empty });
+			// before a file is open there is no frame to hand out, nor anything to play
+			scroll();
+			Ui.Pump(300);
+			Assert.Empty(frames);
+			Assert.False(Find("playButton").Enabled);
+
 			player.OpenAVIFile(testAVI);
 			Click("playButton");
 			Assert.True(Ui.PumpUntil(() => Find("pauseButton").Enabled));
 
-			TrackBar positionTrackBar = (TrackBar)Find("positionTrackBar");
 			positionTrackBar.Value = 17;
-			typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(positionTrackBar, new object[] { EventArgs.Empty });
+			scroll();
 
 			Assert.Equal(17, frames.Last());
 			Ui.Pump(300);

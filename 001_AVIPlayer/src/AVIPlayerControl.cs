@@ -432,9 +432,13 @@ namespace AVIPlayer
 
 			// open AVI file
 			result = AVI.AVIFileOpen(ref aviFileHandle, fileName, AVI.OF_SHARE_DENY_WRITE, 0);
-			// A failed open returns without a message and leaves the control in NotYetOpened.
+			// A failed open releases the AVI library again, returns without a message and leaves the
+			// control in NotYetOpened.
 			if (result != AVI.AVIERR_OK)
+			{
+				AVI.AVIFileExit();
 				return;
+			}
 
 			// open AVI video stream (the first one)
 			result = AVI.AVIFileGetStream(aviFileHandle, out aviStreamHandle, AVI.streamtypeVIDEO, 0);
@@ -473,11 +477,14 @@ namespace AVIPlayer
 			// get internal AVI information
 			firstFrameNumber	= AVI.AVIStreamStart(aviStreamHandle.ToInt32());
 			numberOfFrames		= AVI.AVIStreamLength(aviStreamHandle.ToInt32());
+
+			// the frame size comes from the header of the first decompressed frame
+			this.bitmapInfoHeader = (AVI.BITMAPINFOHEADER) Marshal.PtrToStructure(new IntPtr(AVI.AVIStreamGetFrame(decompressedFrameHandle, firstFrameNumber)), typeof(AVI.BITMAPINFOHEADER));
 			
 			// raise FrameSizeChanged event
 			if (FrameSizeChanged != null)
 			{
-				FrameSizeChangedEventArgs eSize = new FrameSizeChangedEventArgs(bitmapInfoHeader.biWidth, bitmapInfoHeader.biHeight);
+				FrameSizeChangedEventArgs eSize = new FrameSizeChangedEventArgs(this.bitmapInfoHeader.biWidth, this.bitmapInfoHeader.biHeight);
 				FrameSizeChanged(this, eSize);
 			}
 
@@ -546,13 +553,15 @@ namespace AVIPlayer
 				FrameCallBackEventArgs e = new FrameCallBackEventArgs(frame);
 				FrameArrived(this, e);
 			}
+			else
+				frame.Dispose();
 		}
 		
 		// close AVI file
 		private void CloseAVIFile() 
 		{
 			// Cleanup runs only after AVIFileOpen has set the file handle. AVIFileExit is called
-			// here to pair with the AVIFileInit done on each open.
+			// here to pair with the AVIFileInit of an open whose AVIFileOpen succeeded.
 			if (aviFileHandle != 0) 
 			{
 				// close frame decompressing
@@ -612,6 +621,10 @@ namespace AVIPlayer
 		// current position in timeline changed
 		private void positionTrackBar_Scroll(object sender, System.EventArgs e)
 		{
+			// no frame can be read before a file is opened
+			if (currentState == States.NotYetOpened)
+				return;
+
 			// pause movie
 			Pause();
 

@@ -203,11 +203,6 @@ int AVIStreamGetFrameOpen(intptr_t pavi, BITMAPINFOHEADER *lpbiWanted)
 		return 0;
 	f = &s->format;
 	f->biSizeImage = (f->biWidth * 3 + 3) / 4 * 4 * abs(f->biHeight);
-	if (lpbiWanted && !lpbiWanted->biWidth && !lpbiWanted->biHeight) {
-		lpbiWanted->biWidth = f->biWidth;
-		lpbiWanted->biHeight = abs(f->biHeight);
-		lpbiWanted->biSizeImage = f->biSizeImage;
-	}
 	if (!s->dib) {
 		s->dibLength = sizeof(BITMAPINFOHEADER) + f->biSizeImage;
 		for (hint = 0x10000000; !s->dib && hint + s->dibLength < 0x80000000u; hint += 0x1000000) {
