@@ -5,17 +5,17 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// VideoMotionDetection on 20 x 12 frames (rows without padding), each test past the trial
-	/// dialog by its Try button.
+	/// VideoMotionDetection on 20 x 12 frames (rows without padding) and 21 x 12 ones (rows with a
+	/// padding byte), each test past the trial dialog by its Try button.
 	/// </summary>
 	public class VideoMotionDetectionTests
 	{
 		VideoMotionDetection detection = Ui.NewDetection();
 
 		// A black frame with the blocks in the colour.
-		static Bitmap Frame(Color color, params Rectangle[] blocks)
+		static Bitmap Frame(int width, Color color, params Rectangle[] blocks)
 		{
-			Bitmap bitmap = new Bitmap(20, 12);
+			Bitmap bitmap = new Bitmap(width, 12);
 			using (Graphics graphics = Graphics.FromImage(bitmap))
 			{
 				graphics.Clear(Color.Black);
@@ -23,6 +23,11 @@ namespace Tests
 					graphics.FillRectangle(new SolidBrush(color), block);
 			}
 			return bitmap;
+		}
+
+		static Bitmap Frame(Color color, params Rectangle[] blocks)
+		{
+			return Frame(20, color, blocks);
 		}
 
 		static Bitmap Frame(params Rectangle[] blocks)
@@ -40,8 +45,9 @@ namespace Tests
 
 		static void AssertPixels(Bitmap expected, Bitmap actual)
 		{
+			Assert.Equal(expected.Size, actual.Size);
 			for (int y = 0; y < 12; y++)
-				for (int x = 0; x < 20; x++)
+				for (int x = 0; x < expected.Width; x++)
 					Assert.Equal(expected.GetPixel(x, y).ToArgb(), actual.GetPixel(x, y).ToArgb());
 		}
 
@@ -63,6 +69,12 @@ namespace Tests
 
 			detection.InsertNewFrame(Frame(new Rectangle(2, 3, 6, 4)));
 			Assert.Equal(0, detection.Motion.Count);
+
+			// rows of 21 pixels end in a padding byte, which is no pixel
+			detection.InsertNewFrame(Frame(21, Color.Black));
+			detection.InsertNewFrame(Frame(21, Color.White, new Rectangle(2, 3, 6, 4)));
+			Assert.Equal(24, detection.Motion.GetMovingObject(0).Count);
+			Assert.Equal(new Rectangle(2, 3, 5, 3), detection.Motion.GetMovingObject(0).ObjectIncludingRectangle);
 		}
 
 		[Fact]
@@ -140,6 +152,7 @@ namespace Tests
 		{
 			Bitmap original = Frame(new Rectangle(0, 0, 3, 3)), previous = Frame(Color.Red, new Rectangle(5, 5, 4, 4)), current = Frame(Color.Blue, new Rectangle(5, 5, 4, 4));
 			detection.SetOriginalFrame(original);
+			AssertPixels(original, detection.GetOriginalFrameBitmap());
 			detection.InsertNewFrame(previous);
 			detection.InsertNewFrame(current);
 
@@ -147,6 +160,14 @@ namespace Tests
 			AssertPixels(previous, detection.GetPreviousFrameBitmap());
 			AssertPixels(current, detection.GetCurrentFrameBitmap());
 			AssertPixels(Frame(new Rectangle(5, 5, 4, 4)), detection.GetDifferenceFrameBitmap());
+
+			// each frame keeps its own size, and a wider row's padding is no pixel
+			detection.InsertNewFrame(Frame(21, Color.Red, new Rectangle(5, 5, 4, 4)));
+			AssertPixels(original, detection.GetOriginalFrameBitmap());
+			detection.InsertNewFrame(Frame(21, Color.Blue, new Rectangle(5, 5, 4, 4)));
+			AssertPixels(Frame(21, Color.White, new Rectangle(5, 5, 4, 4)), detection.GetDifferenceFrameBitmap());
+			detection.InsertNewFrame(current);
+			AssertPixels(Frame(21, Color.Blue, new Rectangle(5, 5, 4, 4)), detection.GetPreviousFrameBitmap());
 		}
 
 		[Fact]

@@ -16,6 +16,10 @@ namespace VideoMotionDetectionLibrary
 
 		private int						width;
 		private int						height;
+		private int						originalWidth;
+		private int						originalHeight;
+		private int						previousWidth;
+		private int						previousHeight;
 		private byte[]					originalFrame;
 		private byte[]					previousFrame;
 		private byte[]					currentFrame;
@@ -128,17 +132,22 @@ namespace VideoMotionDetectionLibrary
 					// the clip starts as the bitmap, not infinite, which libgdiplus cannot combine with a path
 					graphics.SetClip(new Rectangle(0, 0, bitmap.Width, bitmap.Height));
 					graphics.SetClip(path, System.Drawing.Drawing2D.CombineMode.Xor);
-					graphics.FillRectangle(new SolidBrush(Color.Black), 0, 0, bitmap.Width, bitmap.Height);
+					graphics.FillRectangle(Brushes.Black, 0, 0, bitmap.Width, bitmap.Height);
+					graphics.Dispose();
+					path.Dispose();
 				}
 
 				originalFrame = new byte[bitmap.Width * bitmap.Height * 3];
+				originalWidth = bitmap.Width;
+				originalHeight = bitmap.Height;
 
 				BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
 				IntPtr bitmapPointer = bitmapData.Scan0;
 
 				for (int i=0; i < originalFrame.Length; i ++)
 				{
-					originalFrame[i] = Marshal.ReadByte(bitmapPointer, i);
+					// each row of the locked bitmap takes Stride bytes, its padding included
+					originalFrame[i] = Marshal.ReadByte(bitmapPointer, i / (originalWidth * 3) * bitmapData.Stride + i % (originalWidth * 3));
 				}
 
 				bitmap.UnlockBits(bitmapData);
@@ -166,9 +175,13 @@ namespace VideoMotionDetectionLibrary
 					// the clip starts as the bitmap, not infinite, which libgdiplus cannot combine with a path
 					graphics.SetClip(new Rectangle(0, 0, bitmap.Width, bitmap.Height));
 					graphics.SetClip(path, System.Drawing.Drawing2D.CombineMode.Xor);
-					graphics.FillRectangle(new SolidBrush(Color.Black), 0, 0, width, height);
+					graphics.FillRectangle(Brushes.Black, 0, 0, width, height);
+					graphics.Dispose();
+					path.Dispose();
 				}
 
+				previousWidth = this.width;
+				previousHeight = this.height;
 				this.width = width;
 				this.height = height;
 
@@ -180,7 +193,8 @@ namespace VideoMotionDetectionLibrary
 
 				for (int i=0; i < frameLength; i ++)
 				{
-					currentFrame[i] = Marshal.ReadByte(bitmapPointer, i);
+					// each row of the locked bitmap takes Stride bytes, its padding included
+					currentFrame[i] = Marshal.ReadByte(bitmapPointer, i / (width * 3) * bitmapData.Stride + i % (width * 3));
 				}
 
 				bitmap.UnlockBits(bitmapData);
@@ -230,12 +244,12 @@ namespace VideoMotionDetectionLibrary
 			Bitmap bitmap = null;
 			if(originalFrame != null)
 			{
-				bitmap = new Bitmap(width, height);
-				BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+				bitmap = new Bitmap(originalWidth, originalHeight);
+				BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, originalWidth, originalHeight), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
 				IntPtr bitmapPointer = bitmapData.Scan0;
 				for (int i = 0; i < originalFrame.Length; i++)
 				{
-					Marshal.WriteByte(bitmapPointer, i, originalFrame[i]);
+					Marshal.WriteByte(bitmapPointer, i / (originalWidth * 3) * bitmapData.Stride + i % (originalWidth * 3), originalFrame[i]);
 				}
 				bitmap.UnlockBits(bitmapData);
 			}
@@ -247,12 +261,12 @@ namespace VideoMotionDetectionLibrary
 			Bitmap bitmap = null;
 			if(previousFrame != null)
 			{
-				bitmap = new Bitmap(width, height);
-				BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+				bitmap = new Bitmap(previousWidth, previousHeight);
+				BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, previousWidth, previousHeight), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
 				IntPtr bitmapPointer = bitmapData.Scan0;
 				for (int i = 0; i < previousFrame.Length; i++)
 				{
-					Marshal.WriteByte(bitmapPointer, i, previousFrame[i]);
+					Marshal.WriteByte(bitmapPointer, i / (previousWidth * 3) * bitmapData.Stride + i % (previousWidth * 3), previousFrame[i]);
 				}
 				bitmap.UnlockBits(bitmapData);
 			}
@@ -269,7 +283,7 @@ namespace VideoMotionDetectionLibrary
 				IntPtr bitmapPointer = bitmapData.Scan0;
 				for (int i = 0; i < currentFrame.Length; i++)
 				{
-					Marshal.WriteByte(bitmapPointer, i, currentFrame[i]);
+					Marshal.WriteByte(bitmapPointer, i / (width * 3) * bitmapData.Stride + i % (width * 3), currentFrame[i]);
 				}
 				bitmap.UnlockBits(bitmapData);
 			}
@@ -295,9 +309,9 @@ namespace VideoMotionDetectionLibrary
 					for (int j = 0; j < width; j++)
 					{
 						Byte b = (differenceFrame[j, i] ? (Byte) 255 : (Byte) 0);
-						Marshal.WriteByte(bitmapPointer, (i * width * 3) + j * 3, b);
-						Marshal.WriteByte(bitmapPointer, (i * width * 3) + j * 3 + 1, b);
-						Marshal.WriteByte(bitmapPointer, (i * width * 3) + j * 3 + 2, b);
+						Marshal.WriteByte(bitmapPointer, (i * bitmapData.Stride) + j * 3, b);
+						Marshal.WriteByte(bitmapPointer, (i * bitmapData.Stride) + j * 3 + 1, b);
+						Marshal.WriteByte(bitmapPointer, (i * bitmapData.Stride) + j * 3 + 2, b);
 					}
 				}
 				bitmap.UnlockBits(bitmapData);
