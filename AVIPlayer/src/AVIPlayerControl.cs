@@ -411,7 +411,7 @@ namespace AVIPlayer
 
 			// reset variables
 			aviFileHandle = 0;
-			aviStreamHandle = (IntPtr) 0;
+			aviStreamHandle = IntPtr.Zero;
 			decompressedFrameHandle = 0;
 			firstFrameNumber = 0;
 			numberOfFrames = 0;

@@ -75,7 +75,7 @@ namespace VideoMotionDetectionLibrary
             {
                 // Adding one counts pixels inclusively, e.g. 6 points in a 0..2 by 0..1 box give 6
                 // / (3 * 2) = 1.0.
-                return Count / ((double)(ObjectIncludingRectangle.Width + 1) * (double)(ObjectIncludingRectangle.Height + 1));
+                return Count / ((double)(ObjectIncludingRectangle.Width + 1) * (ObjectIncludingRectangle.Height + 1));
             }
         }
 
